@@ -90,7 +90,7 @@ namespace GARNOTRO.Burial
 
             // salasana
             if (!iter.MoveNext())
-                return new TypedValue((int)LispDataType.Nil);
+                return errorResult;
             item = iter.Current;
             if (item.TypeCode != (int)LispDataType.Text)
                 return errorResult;
@@ -98,7 +98,7 @@ namespace GARNOTRO.Burial
 
             // osoite
             if (!iter.MoveNext())
-                return new TypedValue((int)LispDataType.Nil);
+                return errorResult;
             item = iter.Current;
             if (item.TypeCode != (int)LispDataType.Text)
                 return errorResult;
