@@ -171,7 +171,6 @@ namespace GARNOTRO.Burial
             // valinaisia parametreja
 
             // maksimi tulosrivimäärä
-            int maxRow = this.m_maxRows;
             int serviceMaxRow = m_service.MaxValue;
 
             // hautaan tms. liittyvä id, jos annettu
@@ -196,8 +195,7 @@ namespace GARNOTRO.Burial
                 item = iter.Current;
                 if (item.TypeCode == (int)LispDataType.Int16)
                 {
-                    maxRow = Int32.Parse(item.Value.ToString());
-                    m_service.MaxValue = maxRow;
+                    m_service.MaxValue = Int32.Parse(item.Value.ToString());
                 }
                 else if (item.TypeCode != (int)LispDataType.ListBegin)
                     return endOfSection;
